@@ -1,6 +1,5 @@
 using System.Runtime.Versioning;
 using TestRig2.LinearAlgebra;
-using TestRig2.TestExceptions;
 using TestRig2.TRM_Modules;
 
 
@@ -183,19 +182,19 @@ namespace TestRig2
 
         private async Task<bool> SetBasicSettings(UserSettings settings, PCV20 pcv20, Linear transferFunction, decimal version)
         {
-            // Frequency input is programmed as Analog input. Any BasicInput value without an arm
-            // throws SwitchExpressionException.
+            // Voltage and current inputs are programmed as Analog input. Any BasicInput value
+            // without an arm throws SwitchExpressionException.
             InputType inputType = settings.BasicInput switch
             {
                 BasicSignalType.Pulse => InputType.Pulse,
-                BasicSignalType.Analog or BasicSignalType.Frequency => InputType.Analog,
+                BasicSignalType.Voltage or BasicSignalType.Current => InputType.Analog,
             };
-            // A Q-switch pulse output maps to Frequency, and every other pulse type maps to
+            // A pulse output in Hz maps to Frequency, and every other pulse type maps to
             // Pulses. Unmatched output types throw.
             OutputType outputType = (settings.Output, settings.PulseType) switch
             {
-                (BasicSignalType.Analog or BasicSignalType.Frequency, _) => OutputType.Analog,
-                (BasicSignalType.Pulse, PulseType.QSwitchPulse) => OutputType.Frequency,
+                (BasicSignalType.Voltage or BasicSignalType.Current, _) => OutputType.Analog,
+                (BasicSignalType.Pulse, PulseType.Hz) => OutputType.Frequency,
                 (BasicSignalType.Pulse, _) => OutputType.Pulses,
             };
 

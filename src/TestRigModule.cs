@@ -117,12 +117,12 @@ namespace TestRig2
 				return true;
 			return false;
 		}
-		public async Task<bool> SendMessageWithAckAsync(int OpCode, int Message, int? extraData = null, int timeout = 100)
+		public async Task<bool> SendMessageWithAckAsync(int OpCode, int message, int? extraData = null, int timeOut = 100)
 		{
-			int[] msg = new int[] { OpCode, 0x01, Message };
+			int[] msg = new int[] { OpCode, 0x01, message };
 			if (extraData != null)
-				msg = new int[] { OpCode, 0x02, Message, extraData.Value };
-			var result = await SendMessageWithResponseAsync(msg, timeout);
+				msg = new int[] { OpCode, 0x02, message, extraData.Value };
+			var result = await SendMessageWithResponseAsync(msg, timeOut);
 			if (result.Length == 5 && result[2] == 0x06)
 				return true;
 			return false;

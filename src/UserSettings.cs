@@ -51,7 +51,6 @@ namespace TestRig2
 					break;
 
 				case InputSignalType.MediumCurrent:
-				case InputSignalType.MediumCurrentx2:
 				case InputSignalType.HighCurrent:
 					type = BasicSignalType.Current;
 					break;

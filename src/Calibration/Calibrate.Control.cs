@@ -115,7 +115,7 @@ internal partial class Calibrate
             BasicSignalType.Voltage,
             ConversionSpeed.Standard,
             ConversionType.DC,
-            10, 2, 10, 2, sendPortIn: true);
+            10, 2, 10, 2, clampOutput: true);
 
         var result = await CalcAndSendSettings(settings, pcv20Module);
 

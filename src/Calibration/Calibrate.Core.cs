@@ -1,10 +1,6 @@
 using NationalInstruments.Visa;
 using WelbeZa.TestEquipment;
-using WelbeZa.TestHarness;
-using TestRig2.CalibratorComp;
 using TestRig2.ErrorHandling;
-using TestRig2.MeasurementsEquipment;
-using TestRig2.TestData;
 using TestRig2.TRM_Modules;
 using TestRig2.LinearAlgebra;
 using TestRig2.Code;
@@ -153,8 +149,8 @@ internal partial class Calibrate
 
         if (!success) return;
         // Verify Voltage Out
-        var Pos10V = (int)VoltageOut.Reverse().Func(10);
-        var Neg10V = (int)VoltageOut.Reverse().Func(-10);
+        var Pos10V = (int)VoltageOut.Reverse().Func(10d);
+        var Neg10V = (int)VoltageOut.Reverse().Func(-10d);
         if (!ValidateWithError(Pos10V, 500, 1750, nameof(Pos10V))) { return; }
         if (!ValidateWithError(Neg10V, 60000, 65250, nameof(Neg10V))) { return; }
 

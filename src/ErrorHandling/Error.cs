@@ -1,4 +1,4 @@
-using static TestRig2.Code.Sounds;
+using static TestRig2.Sounds;
 using System.Windows.Forms;
 using System.Runtime.Versioning;
 

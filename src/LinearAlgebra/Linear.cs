@@ -39,15 +39,15 @@ namespace TestRig2.LinearAlgebra
             this.intercept = value.Item2;
         }
 
-        public Linear(float slope1, float intercept1)
+        public Linear(float slope, float intercept)
         {
-            this.slope = slope1;
-            this.intercept = intercept1;
+            this.slope = slope;
+            this.intercept = intercept;
         }
-        public Linear(double slope1, double intercept1)
+        public Linear(double slope, double intercept)
         {
-            this.slope = slope1;
-            this.intercept = intercept1;
+            this.slope = slope;
+            this.intercept = intercept;
         }
         #endregion
 

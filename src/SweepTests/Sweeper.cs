@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using TestRig2.BaseModules;
 using TestRig2.LinearAlgebra;
-using TestRig2.Modbus;
 
 namespace TestRig2.SweepTests
 {

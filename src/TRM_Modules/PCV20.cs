@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using TestRig2.DataSensorsClasses;
 using TestRig2.LinearAlgebra;
 using static System.BitConverter;
 

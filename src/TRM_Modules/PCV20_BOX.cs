@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using TestRig2.DataSensorsClasses;
 using TestRig2.LinearAlgebra;
 using static System.BitConverter;
 namespace TestRig2.TRM_Modules

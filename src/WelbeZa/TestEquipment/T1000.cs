@@ -185,7 +185,7 @@ namespace WelbeZa.TestEquipment
                 var date = elements[3];
                 var time = elements[4];
                 // Date and time are parsed with the current culture.
-                DateTime = new DateTime(DateOnly.Parse(date), TimeOnly.Parse(time));
+                DateTime = DateTime.Parse(date + " " + time);
                 // The identity properties are filled even when the model name is not "1000" and
                 // false is returned.
                 return Name == "1000";
