@@ -96,7 +96,7 @@ namespace TestRig2
 			// Old input is dropped first so a reply left over from an earlier command cannot be
 			// taken for this one's reply.
 			serialPort.BaseStream.Flush();
-			serialPort.ReadExisting();
+			serialPort.DiscardInBuffer();
 			try
 			{
 				serialPort.Write(completeMessage, 0, completeMessage.Length);
