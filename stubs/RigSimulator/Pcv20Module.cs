@@ -5,7 +5,8 @@ namespace TestRig2.RigSimulator
 {
     /// <summary>
     /// A PCV20 with firmware 1.20: its input reads the calibrator through the selected range, its
-    /// output DAC follows the basic settings (or the override in calibration mode), and its
+    /// output DAC follows the basic settings (or the override, from the override command to the
+    /// next basic settings, and in calibration mode), and its
     /// calibration registers start uncalibrated and keep what is written for the simulator's life.
     /// </summary>
     internal sealed class Pcv20Module : FrameModule
@@ -38,6 +39,7 @@ namespace TestRig2.RigSimulator
         float scale = 1, scaleOffset;
         float clampMin = ushort.MinValue, clampMax = ushort.MaxValue;
         ushort dacOverride;
+        bool overriding;
         int range;
         ushort[] adc = { 0, 0, 0 };
         ushort[] gate = { 0, 0 };
@@ -73,9 +75,10 @@ namespace TestRig2.RigSimulator
             : RawReading - calibration[inputPair[range]][1];
 
         /// <summary>
-        /// The DAC code: the override in calibration mode, else scale × value + offset clamped.
+        /// The DAC code: the override while overriding or in calibration mode, else scale × value
+        /// + offset clamped.
         /// </summary>
-        public double Code => (settings & CalibrationMode) != 0
+        public double Code => overriding || (settings & CalibrationMode) != 0
             ? dacOverride
             : Math.Max(clampMin, Math.Min(clampMax, scale * Value + scaleOffset));
 
@@ -100,7 +103,7 @@ namespace TestRig2.RigSimulator
                 case (1, 1, 1):
                     return Bytes((float)MeasuredFrequency);
                 case (1, 3, 3):
-                    dacOverride = ToUInt16(p, 1);
+                    (dacOverride, overriding) = (ToUInt16(p, 1), true);
                     return Ack;
                 case (1, 4, 1):
                 case (1, 5, 1):
@@ -112,7 +115,7 @@ namespace TestRig2.RigSimulator
                     calibration[r / 2] = new[] { ToSingle(p, 1), ToSingle(p, 5) };
                     return Ack;
                 case (3, 0, 10):
-                    (settings, scale, scaleOffset) = (p[1], ToSingle(p, 2), ToSingle(p, 6));
+                    (settings, scale, scaleOffset, overriding) = (p[1], ToSingle(p, 2), ToSingle(p, 6), false);
                     return Ack;
                 case (3, 1, 1):
                     return new[] { settings }.Concat(Bytes(scale, scaleOffset)).ToArray();
