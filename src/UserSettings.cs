@@ -42,14 +42,13 @@ namespace TestRig2
 			Input = input;
 			switch (input)
 			{
-				// LowCurrent maps to Voltage here, unlike the other current inputs.
-				case InputSignalType.LowCurrent:
 				case InputSignalType.HighVoltage:
 				case InputSignalType.MediumVoltage:
 				case InputSignalType.LowVoltage:
 					type = BasicSignalType.Voltage;
 					break;
 
+				case InputSignalType.LowCurrent:
 				case InputSignalType.MediumCurrent:
 				case InputSignalType.HighCurrent:
 					type = BasicSignalType.Current;

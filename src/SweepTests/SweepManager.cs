@@ -101,9 +101,8 @@ namespace TestRig2.SweepTests
                     // Save wrote. Type is read back by name through the converter on the property.
                     var listOfSavedSweeps = JsonSerializer.Deserialize<List<CollectedSweep>>(json);
 
-                    // Saved entries only restore the Finished flag. They are matched by reference
-                    // equality of InputSweep and OutputSweep, and the deserialized objects are new
-                    // instances.
+                    // Saved entries only restore the Finished flag. They are matched by the values of
+                    // their InputSweep and OutputSweep.
                     foreach (var savedElement in listOfSavedSweeps)
                     {
                         foreach (var classElement in listOfSweeps)
@@ -251,7 +250,7 @@ namespace TestRig2.SweepTests
             foreach (var sweep in listOfSweeps)
             {
                 // Sweeps already marked finished are skipped, so a rerun resumes where it left
-                // off. Nothing in this method sets Finished.
+                // off.
                 if (sweep.Finished) continue;
 
                 var settings = UserSettingsFromSweepParams(sweep);
@@ -308,12 +307,12 @@ namespace TestRig2.SweepTests
                 }
 
                 await sweeper.Sweep(sweepParams);
+                sweep.Finished = true;
             }
-            // The text and caption arguments are swapped relative to their names. This also shows
-            // after a run of all-finished sweeps.
+            // This also shows after a run of all-finished sweeps.
             MessageBox.Show(
-                        text: "Test Sweeps",
-                        caption: "All tests are done",
+                        text: "All tests are done",
+                        caption: "Test Sweeps",
                         buttons: MessageBoxButtons.OK);
         }
 
@@ -479,11 +478,11 @@ namespace TestRig2.SweepTests
 
     }
 
-    public class InputSweep
+    public record InputSweep
     {
-        public InputSweep (SweepInputType sweepInput, decimal start, decimal end, decimal frequency = 0)
+        public InputSweep (SweepInputType type, decimal start, decimal end, decimal frequency = 0)
         {
-            Type = sweepInput;
+            Type = type;
             Start = start;
             End = end;
             Frequency = frequency;
@@ -499,7 +498,7 @@ namespace TestRig2.SweepTests
         public decimal End { get; set; }
         public decimal Frequency { get; set; }
     }
-    public class OutputSweep
+    public record OutputSweep
     {
         public OutputSweep(SweepOutputType type, decimal start, decimal end)
         {
