@@ -335,9 +335,8 @@ namespace TestRig2.TRM_Modules
 
         public async Task<(int, int)> GetGateSettings()
         {
-            // This sends the same request (3, 3) as GetADCsettings and reads bytes 2 and 4 of that
-            // reply.
-            byte[] response = await SendMessageWithResponseAsync(OpCode: 3, 3);
+            // Sub-command 0x0F reads back the minimum and the timeout from bytes 2 and 4.
+            byte[] response = await SendMessageWithResponseAsync(OpCode: 3, 0x0F);
             if (response != null)
             {
                 int minimum = ToUInt16(response, startIndex: 2);

@@ -21,6 +21,8 @@ public class ProgramTests(Rig rig)
         Assert.Equal(expected.Slope, scaleOffset.Slope, expected.Slope * 1e-6);
         Assert.Equal(expected.Intercept, scaleOffset.Intercept, 0.01);
         Assert.Equal(PCV20Constants.CreateSettingsString(settings), await pcv20.GetSettingsString());
+        Assert.Equal((1024, 1000, 10), await pcv20.GetADCsettings());
+        Assert.Equal(PCV20Constants.GetGateSettings(settings), await pcv20.GetGateSettings());
         Assert.EndsWith("WRITE SETTINGS SUCCESS" + Environment.NewLine, window.Text());
         Assert.Equal(9, window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<ProgressBar>().Single().Value);
     }
