@@ -3,7 +3,6 @@
 // name (link, id, caption, tab-separated, as the rig simulator writes it); a session talks to
 // the instrument over that line's serial link, one line out and one line back. Compiled into
 // the program.
-using System.IO;
 using System.IO.Ports;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -12,12 +11,8 @@ namespace NationalInstruments.Visa
 {
     internal class ResourceManager
     {
-        const string deviceList = "devices.txt";
-
         static Dictionary<string, string> Resources() =>
-            (File.Exists(deviceList) ? File.ReadAllLines(deviceList) : new string[0])
-            .Select(x => x.Split('\t')).Where(x => x.Length == 3 && x[1].Contains("::"))
-            .ToDictionary(x => x[1], x => x[0]);
+            TestRig2.DeviceList.Read().Where(x => x.Id.Contains("::")).ToDictionary(x => x.Id, x => x.Link);
 
         /// <summary>
         /// VISA patterns: '?' is one character, '*' any run of characters.

@@ -4,7 +4,6 @@
 // folder (one line a device: link, device id, caption, tab-separated, as the rig simulator
 // writes it). With no list there are no devices. Compiled into the program.
 using System.Collections;
-using System.IO;
 using System.Text.RegularExpressions;
 
 namespace System.Management
@@ -65,7 +64,6 @@ namespace System.Management
 
     internal class ManagementObjectSearcher : IDisposable
     {
-        const string deviceList = "devices.txt";
         readonly ObjectQuery query;
 
         public ManagementObjectSearcher(string queryString) : this(new ManagementScope(), new ObjectQuery(queryString)) { }
@@ -80,11 +78,9 @@ namespace System.Management
         {
             var match = Regex.Match(query.QueryString, @"FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'?([^']*?)'?\s*)?$", RegexOptions.IgnoreCase);
             string wmiClass = match.Groups[1].Value;
-            var lines = File.Exists(deviceList) ? File.ReadAllLines(deviceList) : new string[0];
             var objects = new List<ManagementObject>();
-            foreach (var fields in lines.Select(x => x.Split('\t')).Where(x => x.Length == 3))
+            foreach (var (link, deviceId, caption) in TestRig2.DeviceList.Read())
             {
-                var (link, deviceId, caption) = (fields[0], fields[1], fields[2]);
                 var properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["Caption"] = caption,
