@@ -60,7 +60,7 @@ namespace TestRig2
 			foreach (var chunk in data.ToList().AsChunks(32))
 			{
 				ok = await WriteSRAM(adress, chunk);
-				var read = await ReadSRAM(adress, 32);
+				var read = await ReadSRAM(adress, chunk.Count);
 				if (!read.SequenceEqual(chunk))
 					ok = false;
 				if (ok == false || read.Count != 32)

@@ -33,7 +33,7 @@ public class DriverTests(Rig rig)
 
         Assert.True(await programmer.WriteCodeBlock(code, 0x100, 2));
         Assert.Equal(code, await programmer.ReadSRAM(0x20000, 80));
-        Assert.True(await programmer.ProgramSRAM(code.Take(64).ToList(), 0x30000, 3));
+        Assert.True(await programmer.ProgramSRAM(code, 0x30000, 3));
         Assert.True(await programmer.ProgramPIC(0x74A0));
         Assert.True(await programmer.ProgramSection(0x74A0, 2));
     }
