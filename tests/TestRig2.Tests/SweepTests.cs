@@ -106,6 +106,8 @@ public class SweepTests(Rig rig)
             ConversionSpeed.Standard, ConversionType.DC, 20e-3m, 4e-3m, 10, 0, true)), await window.pcv20Module!.GetSettingsString());
         using var workbook = new XLWorkbook(Path.Combine(documents, "caldata.xlsx"));
         var sheet = NewestSheet(workbook);
+        Assert.Equal(0.004, sheet.Cell(28, 1).GetDouble(), 9);
+        Assert.Equal(0, sheet.Cell(28, 2).GetDouble(), 0.01);
         Assert.Equal(0.02, sheet.Cell(38, 1).GetDouble(), 9);
         Assert.Equal(10, sheet.Cell(38, 2).GetDouble(), 0.01);
     }
