@@ -97,8 +97,8 @@ internal partial class Calibrate
         }
 
         // Program PIC
-        if (prog)
-            await ProgramPic(token);
+        if (prog && !await ProgramPic(token))
+            return;
 
         // OpenInput
         if (!await pcv20Controller.SetInputOff())
@@ -216,15 +216,15 @@ internal partial class Calibrate
         }
     }
 
-    private async Task ProgramPic(CancellationToken token)
+    private async Task<bool> ProgramPic(CancellationToken token)
     {
-        // ICSP is switched on for programming and switched off again afterwards. On an early
-        // return it stays on, and the caller carries on regardless.
+        // ICSP is switched on for programming and switched off again afterwards, also when
+        // programming fails. Any failed step stops the calibration.
         if (!await pcv20Controller.SetICSPstate(true))
 
         {
             Error.ErrorMessage(ErrorMessage);
-            return;
+            return false;
         }
 
         await Task.Delay(200, token);
@@ -233,8 +233,9 @@ internal partial class Calibrate
 
         if (!await MplabICD.Program("PCV20.production.hex"))
         {
+            await pcv20Controller.SetICSPstate(false);
             Error.ErrorMessage("Error programming PCV20");
-            return;
+            return false;
         }
 
         Log("Programming successful");
@@ -243,8 +244,9 @@ internal partial class Calibrate
 
         {
             Error.ErrorMessage(ErrorMessage);
-            return;
+            return false;
         }
+        return true;
     }
     #endregion
 }

@@ -39,6 +39,24 @@ public class CalibrationTests(Rig rig)
     }
 
     [Fact]
+    public async Task FailedProgrammingStopsTheCalibration()
+    {
+        File.WriteAllText(Path.Combine(Application.UserAppDataPath, "MplabIcdcmdPath.txt"), "/bin/false");
+        var window = await rig.Connect();
+        try
+        {
+            using var person = new Operator();
+            await new Calibrate(window).AutoCalibration(CancellationToken.None, prog: true);
+            Assert.Equal(new[] { "", "Error programming PCV20" }, person.Messages.Select(x => x.Trim()));
+        }
+        finally
+        {
+            IpecmdChosen();
+        }
+        Assert.DoesNotContain("waiting for device boot", window.Text());
+    }
+
+    [Fact]
     public async Task StopCancelsCalibrationAndSwitchesTheCalibratorOff()
     {
         var window = await rig.Connect();
