@@ -306,6 +306,7 @@ internal partial class Calibrate
             {
                 if (!await calib.SetWithFrequency(type, expected, 0, true))
                 {
+                    await calib.Off();
                     Error.ErrorMessage(ErrorMessage);
                     return default;
                 }
@@ -314,6 +315,7 @@ internal partial class Calibrate
             {
                 if (!await calib.SetWithFrequency(type, expected, 0, true, maxValue))
                 {
+                    await calib.Off();
                     Error.ErrorMessage(ErrorMessage);
                     return default;
                 }
