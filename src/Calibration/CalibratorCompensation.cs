@@ -2,6 +2,7 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using WelbeZa.TestEquipment;
 using TestRig2.BaseModules;
+using TestRig2.ErrorHandling;
 
 namespace TestRig2.Calibration;
 
@@ -55,22 +56,28 @@ internal class CalibratorCompensation
             // Each key is written as the enum name. Renaming an InputSignalType member makes an
             // older file fail to load, which then rebuilds the defaults.
             sweepInfo = JsonSerializer.Deserialize<Dictionary<InputSignalType, CompensatedValues>>(json);
+            // A range that the file lacks gets the defaults.
+            if (sweepInfo.Count < Enum.GetValues(typeof(InputSignalType)).Length) await CreateNewFile();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Any read or parse failure drops the stored sweeps and writes fresh defaults over the
-            // file.
+            // A file that can't be read is kept as sweeps.txt.bak and the operator is told, before
+            // fresh defaults are written over it.
+            File.Copy(filepath, filepath + ".bak", true);
+            Error.ErrorMessage($"{filepath} could not be read and is kept as {filepath}.bak: {ex.Message}");
             await CreateNewFile();
         }
     }
     
     /// <summary>
-    /// Seeds every range with actual equal to expected, so uncalibrated data applies no correction.
+    /// Seeds every range not yet held with actual equal to expected, so uncalibrated data applies
+    /// no correction.
     /// </summary>
     private async Task CreateNewFile()
     {
         foreach (InputSignalType cal in Enum.GetValues(typeof(InputSignalType)))
         {
+            if (sweepInfo.ContainsKey(cal)) continue;
             CompensatedValues cv = new CompensatedValues();
             List<decimal> points = GetSweepStandard(cal);
             foreach (var point in points)
@@ -153,13 +160,13 @@ internal class CalibratorCompensation
             // Voltage sweeps above 100 V pass zero instead of the maximum value.
             if (sweep == SweepStyle.Voltage && maxValue > 100m)
             {
-                // If the calibrator refuses a point, the method returns the previous values, so a
-                // partly run sweep is never stored.
-                if (!await calib.SetWithFrequency(type, point, 0, true, 0m)) return compensatedValues;
+                // If the calibrator refuses a point, its output is switched off and the method
+                // returns the previous values, so a partly run sweep is never stored.
+                if (!await calib.SetWithFrequency(type, point, 0, true, 0m)) { await calib.Off(); return compensatedValues; }
             }
             else
             {
-                if (!await calib.SetWithFrequency(type, point, 0, true, maxValue)) return compensatedValues;
+                if (!await calib.SetWithFrequency(type, point, 0, true, maxValue)) { await calib.Off(); return compensatedValues; }
             }
             
             // The settle time depends on the size of the step from the previous point, starting
