@@ -26,7 +26,7 @@ namespace TestRig2.SweepTests
         {
             var folderPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             string calDataPath = folderPath + "\\caldata.xlsx";
-            XLWorkbook workbook = File.Exists(calDataPath) ? new XLWorkbook(calDataPath) : new XLWorkbook();
+            using XLWorkbook workbook = File.Exists(calDataPath) ? new XLWorkbook(calDataPath) : new XLWorkbook();
             // Each run adds a sheet named after the current sheet count and puts it first, so the
             // newest sweep opens as the first tab.
             IXLWorksheet ws = workbook.Worksheets.Add(workbook.Worksheets.Count.ToString(), 1);
@@ -52,9 +52,8 @@ namespace TestRig2.SweepTests
             ws.Columns().AdjustToContents();
             ws.TabActive = true;
             // Saving overwrites caldata.xlsx in the documents folder; if the file is open
-            // elsewhere the save throws and the workbook is not disposed.
+            // elsewhere the save throws, and the workbook is still disposed.
             workbook.SaveAs(calDataPath);            
-            workbook.Dispose();
         }
         private static void PlotHeader(IXLWorksheet sheet, PlotParts parts, ref (int row, int colunm) pos, SweepParams sweep, LinearAlgebra.Linear? scaleOffset = null)
         {

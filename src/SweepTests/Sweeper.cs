@@ -69,23 +69,28 @@ namespace TestRig2.SweepTests
 
             // Each point is updated in place, so the OutputVal set here is the same object CalcTF
             // and CalcMaxBanana read later.
-            foreach (var val in calValues)
+            try
             {
-                // set the input signal
-                await SetInput(inputSignal, val.InputVal, val.Frequency, maxValue);
+                foreach (var val in calValues)
+                {
+                    // set the input signal
+                    await SetInput(inputSignal, val.InputVal, val.Frequency, maxValue);
 
-                // wait before taking the measurement to allow time to stabilize
-                await Task.Delay(sweep.Delay);
+                    // wait before taking the measurement to allow time to stabilize
+                    await Task.Delay(sweep.Delay);
 
-                // measure the output and store the data
-                val.OutputVal = (decimal)await GetOutput(outputSignal);
+                    // measure the output and store the data
+                    val.OutputVal = (decimal)await GetOutput(outputSignal);
 
-                // wait until calibrator has stabilized before moving to the next point
-                await Task.Delay(100);
+                    // wait until calibrator has stabilized before moving to the next point
+                    await Task.Delay(100);
+                }
             }
-
-            // instruct calibrator to stop outputting the signal
-            await Off();
+            finally
+            {
+                // instruct calibrator to stop outputting the signal, also when a point throws
+                await Off();
+            }
 
             // calculate the TF to relate the DMMs reading to the applied voltage and then decide how close it is at each cal point
             (var mainTF, var secondaryTF, var tertiaryTF) = CalcTF(ref calValues);
@@ -128,7 +133,7 @@ namespace TestRig2.SweepTests
         private List<CalValues> GetCalValues(SweepParams sweep)
         {
             // calculate the step size to hit every point between startvalue and endvalue
-            var stepSize = Math.Abs(sweep.Input.StartValue - sweep.Input.EndValue) / sweep.Counts;
+            var stepSize = (sweep.Input.EndValue - sweep.Input.StartValue) / sweep.Counts;
 
             // create linear function for what the output should be at each input value
             var linTrans = new Linear([sweep.Input.StartValue, sweep.Input.EndValue], [sweep.Output.StartValue, sweep.Output.EndValue]);
@@ -139,10 +144,8 @@ namespace TestRig2.SweepTests
             // for number of calibration points determine values using the step siez
             for (var i = 0; i <= sweep.Counts; i++)
             {
-                // There are Counts + 1 points, so both StartValue and the end of the range are
-                // included. The step is always added upward from StartValue, so a range whose
-                // EndValue is below StartValue climbs past StartValue rather than descending
-                // toward EndValue.
+                // There are Counts + 1 points, so both StartValue and EndValue are included. The
+                // step is negative when EndValue is below StartValue, so the points descend.
                 retVal.Add(new CalValues()
                 {
                     InputVal = sweep.Input.StartValue + stepSize * i,
