@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using WelbeZa;
 using WelbeZa.TestEquipment;
 using TestRig2;
+using TestRig2.ErrorHandling;
 
 namespace TestRig2.SweepTests
 { 
@@ -113,10 +114,12 @@ namespace TestRig2.SweepTests
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Any read or parse failure overwrites the file with the current in-memory
-                    // state, losing saved progress.
+                    // A file that can't be read is kept as tests.txt.bak and the operator is told,
+                    // before the current in-memory state is written in its place.
+                    File.Copy(filepath, filepath + ".bak", true);
+                    Error.ErrorMessage($"{filepath} could not be read and is kept as {filepath}.bak: {ex.Message}");
                     await Save();
                 }
 

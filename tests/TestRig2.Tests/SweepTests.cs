@@ -3,6 +3,7 @@ using ClosedXML.Excel;
 using TestRig2.Calibration;
 using TestRig2.LinearAlgebra;
 using TestRig2.SweepTests;
+using WelbeZa.TestEquipment;
 
 namespace TestRig2.Tests;
 
@@ -61,6 +62,20 @@ public class SweepTests(Rig rig)
         await manager.Save();
         Assert.Equal(saved.Select(x => x.Finished), SavedProgress().Select(x => x.Finished));
         Assert.Equal(51, saved.Count);
+    }
+
+    [Fact]
+    public async Task UnreadableProgressIsKeptAsABackupAndTheOperatorIsTold()
+    {
+        File.WriteAllText(progress, "not json");
+        using (var person = new Operator())
+        {
+            await new SweepManager().Load();
+            Assert.Single(person.Messages);
+            Assert.Contains("tests.txt.bak", person.Messages[0]);
+        }
+        Assert.Equal("not json", File.ReadAllText(progress + ".bak"));
+        Assert.Equal(51, SavedProgress().Count);
     }
 
     [Fact]
@@ -139,7 +154,10 @@ public class CalibratorCompensationTests(Rig rig)
         File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "sweeps.txt"));
         await compensation.Load();
         foreach (InputSignalType range in Enum.GetValues(typeof(InputSignalType)))
-            compensation.GetSweep(range).CalibratedValues = range != InputSignalType.LowVoltage;
+            compensation.GetSweep(range).CalibratedValues = range is not (InputSignalType.LowVoltage or InputSignalType.HighVoltage);
+        // The calibrator refuses 1001 V, so the high voltage sweep stops at its second point.
+        compensation.GetSweep(InputSignalType.HighVoltage).Expected = [1m, 1001m];
+        compensation.GetSweep(InputSignalType.HighVoltage).Actual = [1m, 1001m];
         await compensation.Save();
         await rig.Connect();
         using var person = new Operator();
@@ -154,6 +172,24 @@ public class CalibratorCompensationTests(Rig rig)
         Assert.Equal(CalibratorCompensation.GetSweepStandard(InputSignalType.LowVoltage), swept.Expected);
         Assert.Equal(swept.Expected.Select(x => (double)x), swept.Actual.Select(x => (double)x), new ToleranceComparer(1e-6));
         Assert.Equal(CalibratorCompensation.GetSweepStandard(InputSignalType.HighCurrent), saved.GetSweep(InputSignalType.HighCurrent).Actual);
+        Assert.False(saved.GetSweep(InputSignalType.HighVoltage).CalibratedValues);
+        Assert.False(T1000.Open()!.OutputOn);
+    }
+
+    [Fact]
+    public async Task SweepFromHighToLowDescendsToTheEndValue()
+    {
+        await rig.Connect();
+        var sweep = new SweepParams { Counts = 10, Delay = 0 };
+        sweep.Input = new() { SignalType = Sweeper.SignalTypes.Voltage, StartValue = 1, EndValue = 0 };
+        sweep.Output = new() { SignalType = Sweeper.SignalTypes.Voltage, StartValue = 1, EndValue = 0 };
+
+        await new Sweeper().Sweep(sweep);
+
+        using var workbook = new XLWorkbook(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "caldata.xlsx"));
+        var sheet = workbook.Worksheets.Single(x => x.Name == (workbook.Worksheets.Count - 1).ToString());
+        Assert.Equal(Enumerable.Range(0, 11).Select(x => 1 - x / 10.0), Enumerable.Range(28, 11).Select(x => sheet.Cell(x, 1).GetDouble()), new ToleranceComparer(1e-9));
+        Assert.Equal(0, sheet.Cell(38, 2).GetDouble(), 0.001);
     }
 
     class ToleranceComparer(double tolerance) : IEqualityComparer<double>
