@@ -20,9 +20,9 @@ namespace TestRig2
 		TestRigModule _trm;
 		public AuxUart(int index)
 		{
-			// SingleOrDefault after Skip(index) returns only the index-th matching module; an
-			// index past the end gives null.
-			_trm = TRMManager.Modules.Where(x => x.ModuleName == "AUX&UART").Skip(index).SingleOrDefault();
+			// FirstOrDefault after Skip(index) returns the index-th matching module; an index past
+			// the end gives null.
+			_trm = TRMManager.Modules.Where(x => x.ModuleName == "AUX&UART").Skip(index).FirstOrDefault();
 			if (_trm == null)
 				throw new Exception("Multi PSU: NO DEVICE FOUND");
 		}

@@ -23,7 +23,7 @@ namespace TestRig2
 
 		public MultiPSU(int index)
 		{
-			_trm = TRMManager.Modules.Where(x => x.ModuleName == "Multi PSU").Skip(index).SingleOrDefault();
+			_trm = TRMManager.Modules.Where(x => x.ModuleName == "Multi PSU").Skip(index).FirstOrDefault();
 			if (_trm == null)
 				throw new Exception("Multi PSU: NO DEVICE FOUND");
 		}

@@ -14,7 +14,7 @@ namespace TestRig2
 		public int adress;
 		public PicProgrammer(int index)
 		{
-			_trm = TRMManager.Modules.Where(x => x.ModuleName == "ICSP").Skip(index).SingleOrDefault();
+			_trm = TRMManager.Modules.Where(x => x.ModuleName == "ICSP").Skip(index).FirstOrDefault();
 			if (_trm == null)
 				throw new Exception("PicProgrammer: NO DEVICE FOUND");
 		}

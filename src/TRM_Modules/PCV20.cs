@@ -14,10 +14,8 @@ namespace TestRig2.TRM_Modules
         readonly TestRigModule _trm;
         public static PCV20 Open(int index = 0)
         {
-            // With Skip(index), SingleOrDefault throws if more than one module named "PCV20" is
-            // left. In practice only the last index works without throwing.
             TestRigModule? trm = TRMManager.Modules.Where(x => x.ModuleName == "PCV20")
-                                 .Skip(index).SingleOrDefault();
+                                 .Skip(index).FirstOrDefault();
             // Unlike the constructor, this returns null when the module is missing, so callers
             // must check the result.
             return trm == null ? null : new PCV20(trm);
@@ -25,7 +23,7 @@ namespace TestRig2.TRM_Modules
         public PCV20(int index)
         {
             TestRigModule? trm = TRMManager.Modules.Where(x => x.ModuleName == "PCV20")
-                                 .Skip(index).SingleOrDefault();
+                                 .Skip(index).FirstOrDefault();
             _trm = trm == null ? throw new Exception("PicProgrammer: NO DEVICE FOUND") : trm;
         }
 

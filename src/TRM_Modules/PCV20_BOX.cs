@@ -15,13 +15,13 @@ namespace TestRig2.TRM_Modules
         {
             // Unlike PCV20.Open, this throws instead of returning null when no box is found.
             TestRigModule? trm = TRMManager.Modules.Where(x => x.ModuleName == "PCV20-BOX")
-                                 .Skip(index).SingleOrDefault() ?? throw new Exception("PCV20-BOX: NO DEVICE FOUND");
+                                 .Skip(index).FirstOrDefault() ?? throw new Exception("PCV20-BOX: NO DEVICE FOUND");
             return new PCV20_BOX(trm);
         }
         public PCV20_BOX(int index)
         {
             TestRigModule? trm = TRMManager.Modules.Where(x => x.ModuleName == "PCV20-BOX")
-                                 .Skip(index).SingleOrDefault();
+                                 .Skip(index).FirstOrDefault();
             _trm = trm == null ? throw new Exception("PCV20-BOX: NO DEVICE FOUND") : trm;
         }
 

@@ -1,4 +1,6 @@
+using System.Globalization;
 using TestRig2.SweepTests;
+using WelbeZa.TestEquipment;
 using TestRig2.TRM_Modules;
 
 namespace TestRig2.Tests;
@@ -21,6 +23,47 @@ public class DriverTests(Rig rig)
         Assert.True(await aux.SetAllOff());
         foreach (var command in new Func<Task<byte[]>>[] { aux.SendEnableICSPCommand, aux.SendEnableUARTCommand, aux.SendDisableDataCommand })
             Assert.Equal(new byte[] { 1, 1, 6 }, (await command()).Take(3));
+    }
+
+    [Fact]
+    public async Task ModulesOfAKindAreTakenByIndexWhenTwoArePresent()
+    {
+        await rig.Connect();
+        var twice = TRMManager.Modules.ToList();
+        TRMManager.Modules.AddRange(twice);
+        try
+        {
+            Assert.True(await new AuxUart(0).SetAllOff());
+            Assert.True(await new MultiPSU(0).SetAllOff());
+            Assert.True(await new PicProgrammer(0).ClearSRAM());
+            Assert.NotNull(PCV20.Open(0));
+            Assert.NotNull(new PCV20(0));
+            Assert.True(await PCV20_BOX.Open(0).SetInputOff());
+            Assert.True(await new PCV20_BOX(0).SetInputOff());
+        }
+        finally
+        {
+            TRMManager.Modules.RemoveRange(twice.Count, twice.Count);
+        }
+    }
+
+    [Fact]
+    public async Task CalibratorClosedIsOpenedAgainAndReadsItsDateInAnyCulture()
+    {
+        await rig.Connect();
+        T1000.Open()!.Close();
+        var (culture, current) = (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.CurrentCulture);
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var calibrator = T1000.Open()!;
+            Assert.True(await calibrator.FindDevice());
+            Assert.Equal(DateTime.Now.Date, calibrator.DateTime.Date);
+        }
+        finally
+        {
+            (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.CurrentCulture) = (culture, current);
+        }
     }
 
     [Fact]

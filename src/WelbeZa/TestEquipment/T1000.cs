@@ -60,9 +60,9 @@ namespace WelbeZa.TestEquipment
         /// <returns>Opened T1000 or null</returns>
         public static T1000? Open()
         {
-            // The first device opened is kept for the rest of the process, and later calls return
-            // it without checking whether its port is still open.
-            if (Instance != null)
+            // The first device opened is kept and returned by later calls while its port is open;
+            // once it is closed or disposed, the device is opened again.
+            if (Instance?.serialPort?.IsOpen == true)
                 return Instance;
 
             // These are the USB vendor and product IDs the rig looks for. If several ports match,
@@ -184,8 +184,8 @@ namespace WelbeZa.TestEquipment
                 Name = elements[2];
                 var date = elements[3];
                 var time = elements[4];
-                // Date and time are parsed with the current culture.
-                DateTime = DateTime.Parse(date + " " + time);
+                // Date and time are parsed with the invariant culture, whatever the host's culture.
+                DateTime = DateTime.Parse(date + " " + time, CultureInfo.InvariantCulture);
                 // The identity properties are filled even when the model name is not "1000" and
                 // false is returned.
                 return Name == "1000";
@@ -561,6 +561,9 @@ namespace WelbeZa.TestEquipment
             serialPort.ReadTimeout = timeout;
             try
             {
+                // Bytes of a reply that came after its timeout are dropped, so they are not read
+                // as this command's answer.
+                serialPort.DiscardInBuffer();
                 await serialPort.BaseStream.WriteAsync(messageBytes);
                 await serialPort.BaseStream.FlushAsync();
                 while (true)
