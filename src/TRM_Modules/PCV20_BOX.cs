@@ -46,7 +46,7 @@ namespace TestRig2.TRM_Modules
             InputSignalType.HighVoltage => await SetInput(Inputs.HighVoltage),
             InputSignalType.LowCurrent => await SetInput(Inputs.LowCurrent),
             InputSignalType.MediumCurrent => await SetInput(Inputs.MidCurrent),
-            InputSignalType.HighCurrent => await SetInput(Inputs.HighVoltage),
+            InputSignalType.HighCurrent => await SetInput(Inputs.HighCurrent),
             _ => throw new SwitchExpressionException(input),
         };
 
@@ -77,7 +77,7 @@ namespace TestRig2.TRM_Modules
             HighVoltage = 3,
             LowCurrent = 0x10,
             MidCurrent = LowCurrent + 1,
-            HighCurrent = 3,
+            HighCurrent = MidCurrent + 1,
         }
         private enum Outputs
         {

@@ -39,9 +39,9 @@ namespace TestRig2.RigSimulator
                 ("COM12", @"USB\VID_10C4&PID_EA60\SIMBOX", "CP210x USB to UART Bridge (COM12)",
                     new AckModule("PCV20-BOX", (opcode, p) => p.Length == 1 && opcode switch
                     {
-                        // Power, ICSP, input route (off, LV, MV, HV or HC, LC, MC), output route.
+                        // Power, ICSP, input route (off, LV, MV, HV, LC, MC, HC), output route.
                         1 or 2 => p[0] <= 1,
-                        3 => p[0] is <= 3 or 0x10 or 0x11,
+                        3 => p[0] is <= 3 or 0x10 or 0x11 or 0x12,
                         4 => p[0] <= 3,
                         _ => false,
                     })),
