@@ -31,7 +31,8 @@ namespace TestRig2
 			bool ok = true;
 			// Each index owns a 64 KiB SRAM window, so index 2 starts at 0x20000.
 			adress = index * 0x10000;
-			await WriteIndex(index, adress, offset, offset + data.Count);
+			if (!await WriteIndex(index, adress, offset, offset + data.Count))
+				return false;
 			// Chunks of 32 values, each one written, read back and compared; the address steps by
 			// 0x20 per chunk.
 			foreach (var chunk in data.ToList().AsChunks(32))

@@ -170,7 +170,7 @@ namespace TestRig2
 
 	public class NoAnswerException : Exception
 	{
-		public NoAnswerException(string usage)
+		public NoAnswerException(string usage) : base(usage)
 		{
 		}
 	}

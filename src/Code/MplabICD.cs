@@ -27,18 +27,20 @@ namespace TestRig2.Code
         ofd.Filter = "ipecmd|ipecmd.exe";
         ofd.ShowDialog();
         icdpath = ofd.FileName;
-        // The path is saved only if the chosen file exists, so a cancelled dialog is not
-        // remembered.
+        // The path is saved only if the chosen file exists; a cancelled dialog is not
+        // remembered, and nothing is programmed.
         if (File.Exists(icdpath))
         {
           File.WriteAllText(settingsFilepath, icdpath);
         }
+        else
+          return false;
       }
       // Quotes are removed because the name is wrapped in quotes inside the -F argument.
       var safeFilename = filename?.Replace("\"", "");
       // Start the child process.
       var sb = new System.Text.StringBuilder();
-      Process p = new()
+      using Process p = new()
       {
 #pragma warning disable CA1416
         StartInfo = {

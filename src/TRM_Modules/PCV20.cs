@@ -252,7 +252,7 @@ namespace TestRig2.TRM_Modules
         public async Task<(int, int, int)> GetADCsettings()
         {
             byte[] response = await SendMessageWithResponseAsync(OpCode: 3, 3);
-            if (response != null)
+            if (response.Length != 0)
             {
                 // The three values are read back as ushorts at bytes 2, 4 and 6, in the same order
                 // they are written.
@@ -335,7 +335,7 @@ namespace TestRig2.TRM_Modules
         {
             // Sub-command 0x0F reads back the minimum and the timeout from bytes 2 and 4.
             byte[] response = await SendMessageWithResponseAsync(OpCode: 3, 0x0F);
-            if (response != null)
+            if (response.Length != 0)
             {
                 int minimum = ToUInt16(response, startIndex: 2);
                 int timeout = ToUInt16(response, startIndex: 4);
