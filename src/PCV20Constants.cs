@@ -404,7 +404,7 @@ internal class PCV20Constants
         stringBuilder.Append($"{pulseType};");
 
         // Pulse Width
-        stringBuilder.Append($"{settings.PulseWidth};");
+        stringBuilder.Append(FormattableString.Invariant($"{settings.PulseWidth};"));
         return stringBuilder.ToString();
     }
 

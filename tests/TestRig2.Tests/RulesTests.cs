@@ -1,3 +1,4 @@
+using System.Globalization;
 using TestRig2.BaseModules;
 using TestRig2.Calibration;
 using TestRig2.LinearAlgebra;
@@ -98,6 +99,19 @@ public class RulesTests
         settings = new UserSettings(InputSignalType.MediumCurrent, BasicSignalType.Voltage, ConversionSpeed.Ultra,
             ConversionType.RMS, 0.02m, 0.004m, 10, 2, clampOutput: false) { PulseType = PulseType.PulsesPerSecond };
         Assert.Equal("1;4;1;20.00;4.000;10;2;3;1;2;0;3;0;", PCV20Constants.CreateSettingsString(settings));
+
+        // A comma culture on the host still sends the pulse width with a point.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            settings.PulseWidth = 0.5m;
+            Assert.EndsWith(";3;0.5;", PCV20Constants.CreateSettingsString(settings));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
