@@ -38,16 +38,21 @@ public class CalibrationTests(Rig rig)
         Assert.False(T1000.Open()!.OutputOn);
     }
 
-    [Fact]
-    public async Task FailedProgrammingStopsTheCalibration()
+    /// <summary>
+    /// The tool fails, or none is chosen in the file dialog.
+    /// </summary>
+    [Theory]
+    [InlineData("/bin/false", "")]
+    [InlineData("", "MPLab ipecmd.exe not found")]
+    public async Task FailedProgrammingStopsTheCalibration(string tool, string message)
     {
-        File.WriteAllText(Path.Combine(Application.UserAppDataPath, "MplabIcdcmdPath.txt"), "/bin/false");
+        File.WriteAllText(Path.Combine(Application.UserAppDataPath, "MplabIcdcmdPath.txt"), tool);
         var window = await rig.Connect();
         try
         {
             using var person = new Operator();
             await new Calibrate(window).AutoCalibration(CancellationToken.None, prog: true);
-            Assert.Equal(new[] { "", "Error programming PCV20" }, person.Messages.Select(x => x.Trim()));
+            Assert.Equal(new[] { message, "Error programming PCV20" }, person.Messages.Select(x => x.Trim()));
         }
         finally
         {

@@ -47,7 +47,8 @@ public sealed class Rig : IDisposable
 public class RigCollection : ICollectionFixture<Rig> { }
 
 /// <summary>
-/// Answers the message boxes that a job shows, as the operator would, and keeps their texts.
+/// Answers the message boxes that a job shows, as the operator would, and keeps their texts; a
+/// file dialog is cancelled.
 /// </summary>
 public sealed class Operator : IDisposable
 {
@@ -86,6 +87,8 @@ public sealed class Operator : IDisposable
                 var result = answer(text);
                 form.BeginInvoke(new Action(() => form.DialogResult = result));
             }
+            foreach (var form in forms.Where(x => x.GetType().Name == "DialogForm" && x.Visible && answered.Add(x)))
+                form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
         }
     }
 
