@@ -10,7 +10,7 @@ namespace TestRig2.Tests;
 [Collection("Rig")]
 public class SweepTests(Rig rig)
 {
-    static readonly string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+    internal static readonly string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
     static readonly string progress = Path.Combine(documents, "tests.txt");
 
     /// <summary>
@@ -51,7 +51,7 @@ public class SweepTests(Rig rig)
             Assert.True(await window.pcv20Module!.SetCalibrationData(calibration.Key, calibration.Value));
     }
 
-    static IXLWorksheet NewestSheet(XLWorkbook workbook) => workbook.Worksheets.Single(x => x.Name == (workbook.Worksheets.Count - 1).ToString());
+    internal static IXLWorksheet NewestSheet(XLWorkbook workbook) => workbook.Worksheets.Single(x => x.Name == (workbook.Worksheets.Count - 1).ToString());
 
     [Fact]
     public async Task SavedProgressIsReadBackWhole()
@@ -186,8 +186,8 @@ public class CalibratorCompensationTests(Rig rig)
 
         await new Sweeper().Sweep(sweep);
 
-        using var workbook = new XLWorkbook(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "caldata.xlsx"));
-        var sheet = workbook.Worksheets.Single(x => x.Name == (workbook.Worksheets.Count - 1).ToString());
+        using var workbook = new XLWorkbook(Path.Combine(SweepTests.documents, "caldata.xlsx"));
+        var sheet = SweepTests.NewestSheet(workbook);
         Assert.Equal(Enumerable.Range(0, 11).Select(x => 1 - x / 10.0), Enumerable.Range(28, 11).Select(x => sheet.Cell(x, 1).GetDouble()), new ToleranceComparer(1e-9));
         Assert.Equal(0, sheet.Cell(38, 2).GetDouble(), 0.001);
     }
