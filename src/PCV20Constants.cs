@@ -183,7 +183,7 @@ internal class PCV20Constants
             // This resets the intercept on the caller's inputCalibrationData before it is used in
             // the regression and in the check below, so the caller sees the change.
             inputCalibrationData.ClearIntercept(0);
-            var p表 = LinearRegression.Calc(
+            var transferFunction = LinearRegression.Calc(
                 inputHigh,
                 InputLow,
                 OutputHigh,
@@ -197,8 +197,8 @@ internal class PCV20Constants
             high = high * inputCalibrationData.Slope + inputCalibrationData.Intercept;
             low = low * inputCalibrationData.Slope + inputCalibrationData.Intercept;
 
-            high = high * p表.Slope + p表.Intercept;
-            low = low * p表.Slope + p表.Intercept;
+            high = high * transferFunction.Slope + transferFunction.Intercept;
+            low = low * transferFunction.Slope + transferFunction.Intercept;
 
             high = high * outputCalibrationData.Slope + outputCalibrationData.Intercept;
             low = low * outputCalibrationData.Slope + outputCalibrationData.Intercept;
@@ -206,13 +206,13 @@ internal class PCV20Constants
             // The check runs each input endpoint through input calibration, then the fitted line,
             // then output calibration. Each result must land within 0.001 of its requested output
             // endpoint, otherwise the method throws.
-            double absError = Math.Abs(high - (float)OutputHigh);
-            double absError1 = Math.Abs(low - (float)OutputLow);
+            double highError = Math.Abs(high - (float)OutputHigh);
+            double lowError = Math.Abs(low - (float)OutputLow);
 
-            if (absError > 0.001 || absError1 > 0.001)
-                throw new System.Exception($"Can't Calculate: {absError}, {absError1}");
+            if (highError > 0.001 || lowError > 0.001)
+                throw new System.Exception($"Can't Calculate: {highError}, {lowError}");
 
-            return (p表, outputLow, outputHigh);
+            return (transferFunction, outputLow, outputHigh);
         }
         else
         {
@@ -387,10 +387,10 @@ internal class PCV20Constants
 
         // Conversion Speed
         stringBuilder.Append($"{(int)settings.ConversionSpeed};");
-        var tt = settings.ClampOutput ? 1 : 0;
+        var clamping = settings.ClampOutput ? 1 : 0;
 
         // Clamping
-        stringBuilder.Append($"{tt};");
+        stringBuilder.Append($"{clamping};");
 
         // Pulse Type
         var pulseType = settings.PulseType switch

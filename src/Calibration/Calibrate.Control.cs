@@ -611,15 +611,15 @@ internal partial class Calibrate
             _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
         };
 
-        const double tollerance = 0.02;
-        const double toller2 = tollerance * 2.5;
+        const double tolerance = 0.02;
+        const double highCurrentTolerance = tolerance * 2.5;
 
 
         // The high-current input gets 2.5 times the tolerance: 0.05 instead of 0.02.
         var exceptionTolerance = type switch
         {
-            CalibrationData.InputHighCurrent => toller2,
-            _ => tollerance
+            CalibrationData.InputHighCurrent => highCurrentTolerance,
+            _ => tolerance
         };
 
         if (InRange(caldata.Slope, defTF.Slope, exceptionTolerance))

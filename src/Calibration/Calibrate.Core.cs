@@ -143,22 +143,22 @@ internal partial class Calibrate
         Log($"PCV20 version:{version:F2}");
 
         // Sweep Output Voltage
-        var (VoltageOut, success) = await SweepOutput(SweepStyle.Voltage, [400, 10000, 20000, 30000, 40000, 50000, 60000, 64800]);
+        var (outputCalibration, success) = await SweepOutput(SweepStyle.Voltage, [400, 10000, 20000, 30000, 40000, 50000, 60000, 64800]);
 
         await Task.Delay(1000);
 
         if (!success) return;
         // Verify Voltage Out
-        var Pos10V = (int)VoltageOut.Reverse().Func(10d);
-        var Neg10V = (int)VoltageOut.Reverse().Func(-10d);
+        var Pos10V = (int)outputCalibration.Reverse().Func(10d);
+        var Neg10V = (int)outputCalibration.Reverse().Func(-10d);
         if (!ValidateWithError(Pos10V, 500, 1750, nameof(Pos10V))) { return; }
         if (!ValidateWithError(Neg10V, 60000, 65250, nameof(Neg10V))) { return; }
 
         // Sweep Output Current
-        (VoltageOut, success) = await SweepOutput(SweepStyle.Current, [800, 10000, 20000, 30000, 40000, 50000, 60000, 64000]);
+        (outputCalibration, success) = await SweepOutput(SweepStyle.Current, [800, 10000, 20000, 30000, 40000, 50000, 60000, 64000]);
         if (!success) return;
         // Verify Current Out
-        var cur20mA = (int)VoltageOut.Reverse().Func(0.02);
+        var cur20mA = (int)outputCalibration.Reverse().Func(0.02);
         if (!ValidateWithError(cur20mA, 61000, 65500, nameof(cur20mA))) { return; }
 
         // Basic Settings & Output

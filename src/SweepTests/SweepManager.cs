@@ -256,7 +256,7 @@ namespace TestRig2.SweepTests
                 // off.
                 if (sweep.Finished) continue;
 
-                var settings = UserSettingsFromSweepParams(sweep);
+                var settings = UserSettingsFromSweep(sweep);
                 // In Auto mode the module is configured before routing, so it is programmed for
                 // the sweep before signals are connected.
                 if (program != null) await program.CalcAndSendSettings(settings, pcv20);
@@ -397,7 +397,7 @@ namespace TestRig2.SweepTests
             return true;
         }
 
-        private static UserSettings UserSettingsFromSweepParams(CollectedSweep sweep)
+        private static UserSettings UserSettingsFromSweep(CollectedSweep sweep)
         {
             BasicSignalType signalType;
 

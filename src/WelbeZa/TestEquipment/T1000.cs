@@ -67,15 +67,15 @@ namespace WelbeZa.TestEquipment
 
             // These are the USB vendor and product IDs the rig looks for. If several ports match,
             // only the first is used.
-            var files = from x in TRMManager.USBComport
+            var ports = from x in TRMManager.USBComport
                         where x.vid == "0403" && x.pid == "6001"
                         select x;
-            if (!files.Any())
+            if (!ports.Any())
                 return null;
 
             // This constructor opens the port at once, so Open throws if the port is missing or
             // held by another program.
-            Instance = new T1000(files.First().port);
+            Instance = new T1000(ports.First().port);
             return Instance;
         }
 
