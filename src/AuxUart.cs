@@ -36,8 +36,7 @@ namespace TestRig2
 
 		public async Task<bool> SetAllOff()
 		{	
-			bool result = await _trm.SendMessageWithAckAsync(0x01, 0x00);
-			return result;
+			return await _trm.SendMessageWithAckAsync(0x01, 0x00);
 		}
 
 		public async Task<bool> SetVoltageON(AuxVoltages selected)
@@ -45,21 +44,18 @@ namespace TestRig2
 			int value = (int)selected;
 			// Frame is opcode 0x01, length 2, voltage code, then 1 for on; SetVoltageOFF sends 0
 			// instead.
-			bool result = await _trm.SendMessageWithAckAsync(0x01, (value & 0xFF), 1);
-			return result;
+			return await _trm.SendMessageWithAckAsync(0x01, (value & 0xFF), 1);
 		}	
 		
 		public async Task<bool> SetVoltageOFF(AuxVoltages selected)
 		{
 			int value = (int)selected;
-			bool result = await _trm.SendMessageWithAckAsync(0x01, (value & 0xFF), 0);
-			return result;
+			return await _trm.SendMessageWithAckAsync(0x01, (value & 0xFF), 0);
 		}
 
 		public async Task<byte[]> SendEmbeddedCommand(int OpCode, int Message)
 		{
-			byte[] response = await SendEmbeddedCommand(new int[] { OpCode,0x01,Message });
-			return response;
+			return await SendEmbeddedCommand(new int[] { OpCode,0x01,Message });
 		}
 
 		/// <summary>
@@ -71,8 +67,7 @@ namespace TestRig2
 			int[] completeMessage = _trm.AddCRCInt(message);
 			var msg = new List<int> { 0x02, completeMessage.Length + 2, 0, 50 };
 			msg.AddRange(message);
-			byte[] result = await _trm.SendMessageWithResponseAsync(completeMessage);
-			return result;
+			return await _trm.SendMessageWithResponseAsync(completeMessage);
 		}
 
 		public async Task<byte[]> SendDisableDataCommand()

@@ -222,8 +222,7 @@ namespace TestRig2
 
                 try
                 {
-                    (Linear scaleOffset, _, _, int settingsByte) = await pcv20.GetBasicSettings();
-                    Linear soCheck = scaleOffset;
+                    (Linear soCheck, _, _, _) = await pcv20.GetBasicSettings();
                     // The tolerance is absolute, not relative. Any read-back within 1 counts as
                     // written; for example, a wanted scale of 12.3 accepts a read of 11.5.
                     if (Math.Abs(soCheck.Slope - Scale) > 1)

@@ -37,16 +37,14 @@ namespace TestRig2
 
 		public async Task<bool> SetAllOff()
 		{
-			bool result = await _trm.SendMessageWithAckAsync(0x01, 0x00);
-			return result;
+			return await _trm.SendMessageWithAckAsync(0x01, 0x00);
 		}
 
 		public async Task<bool> SetVoltage(PSUVoltages selected)
 		{
 			int value = (int)selected;
 			// AC_24V (2) gives opcode 0x01, message 0x02; the high byte picks the AC or DC opcode.
-			bool result = await _trm.SendMessageWithAckAsync(0x01 + (value >> 8), (value & 0xFF));
-			return result;
+			return await _trm.SendMessageWithAckAsync(0x01 + (value >> 8), (value & 0xFF));
 		}
 	}
 }

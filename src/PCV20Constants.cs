@@ -282,8 +282,8 @@ internal class PCV20Constants
             }
             else
             {
-                retValue.AddRange(BitConverter.GetBytes((ushort)(ushort.MaxValue)).Select(x => (int)x));
-                retValue.AddRange(BitConverter.GetBytes((ushort)(ushort.MinValue)).Select(x => (int)x));
+                retValue.AddRange(BitConverter.GetBytes(ushort.MaxValue).Select(x => (int)x));
+                retValue.AddRange(BitConverter.GetBytes(ushort.MinValue).Select(x => (int)x));
             }
             return retValue;
         }

@@ -83,8 +83,8 @@ namespace TestRig2
 		{
 			var header = new List<int>();
 			header.Add(0x02);
-			header.Add((int)(adress >> 16) & 0xFF);
-			header.Add((int)(adress >> 8 ) & 0xFF);
+			header.Add((adress >> 16) & 0xFF);
+			header.Add((adress >> 8) & 0xFF);
 			header.Add(adress & 0xFF);
 			// A chunk made only of 0xFFFF values is not sent and counts as written.
 			if(data.Any(x => x != ushort.MaxValue))
@@ -96,8 +96,8 @@ namespace TestRig2
 		{
 			var header = new List<int>();
 			header.Add(0x03);
-			header.Add((int)(adress >> 16) & 0xFF);
-			header.Add((int)(adress >> 8) & 0xFF);
+			header.Add((adress >> 16) & 0xFF);
+			header.Add((adress >> 8) & 0xFF);
 			header.Add(adress & 0xFF);
 			// The count goes out as a word count: 32 values are requested as 16.
 			header.Add(amount / 2);  //32 bytes = 16 words;
@@ -111,13 +111,13 @@ namespace TestRig2
 			var header = new List<int>();
 			header.Add(0x05);
 			header.Add(index);
-			header.Add((int)(SRAMAdress >> 16) & 0xFF);
-			header.Add((int)(SRAMAdress >> 8) & 0xFF);
+			header.Add((SRAMAdress >> 16) & 0xFF);
+			header.Add((SRAMAdress >> 8) & 0xFF);
 			header.Add(SRAMAdress & 0xFF);
 			// Start and end fit in 16 bits; bits above that are dropped.
-			header.Add((int)(startPIC >> 8) & 0xFF);
+			header.Add((startPIC >> 8) & 0xFF);
 			header.Add(startPIC & 0xFF);
-			header.Add((int)(lastPIC >> 8) & 0xFF);
+			header.Add((lastPIC >> 8) & 0xFF);
 			header.Add(lastPIC & 0xFF);
 			return await _trm.SendMessageWithAckAsync(0x01, header);
 		}
@@ -127,7 +127,7 @@ namespace TestRig2
 			var header = new List<int>();
 			header.Add(0x00);
 			header.Add(0x00);
-			header.Add((int)(deviceID >> 8 )& 0xFF);
+			header.Add((deviceID >> 8) & 0xFF);
 			header.Add(deviceID & 0xFF);
 			return await _trm.SendMessageWithAckAsync(0x03, header);
 		}
@@ -137,7 +137,7 @@ namespace TestRig2
 			var header = new List<int>();
 			header.Add(0x01);
 			header.Add(0x00);
-			header.Add((int)(deviceID >> 8) & 0xFF);
+			header.Add((deviceID >> 8) & 0xFF);
 			header.Add(deviceID & 0xFF);
 			header.Add(index);
 			var msg = new List<int> { 0x02, header.Count };

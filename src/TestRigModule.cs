@@ -44,16 +44,14 @@ namespace TestRig2
 
 		public async Task<byte[]> SendMessageWithResponseAsync(int OpCode, int Message)
 		{
-			byte[] response = await SendMessageWithResponseAsync(new int[] { OpCode, 0x01, Message });
-			return response;
+			return await SendMessageWithResponseAsync(new int[] { OpCode, 0x01, Message });
 		}
 
 		public async Task<byte[]> SendMessageWithResponseAsync(int OpCode, ICollection<int> message)
 		{
 			var msg = new List<int> { OpCode, message.Count };
 			msg.AddRange(message);
-			byte[] response = await SendMessageWithResponseAsync(msg);
-			return response;
+			return await SendMessageWithResponseAsync(msg);
 		}
 
 		public async Task<byte[]> SendMessageWithResponseAsync(IEnumerable<int> message, int timeOut = 100)
@@ -67,7 +65,7 @@ namespace TestRig2
 				int size = serialPort.BytesToRead;
 				byte[] responseArray = new byte[size];
 				// A CRC failure or no reply gives an empty array, never null.
-				int responseSize = serialPort.Read(responseArray, 0, size);
+				serialPort.Read(responseArray, 0, size);
 				if (crc.ComputeChecksum(responseArray) == 0)
 				{
 					return responseArray;
@@ -79,15 +77,13 @@ namespace TestRig2
 		public byte[] AddCRC(IEnumerable<int> message)
 		{
 			byte[] firstPart = message.Select(x => (byte)x).ToArray();
-			byte[] completeMessage = firstPart.Concat(crc.ComputeChecksumBytes(firstPart)).ToArray();
-			return completeMessage;
+			return firstPart.Concat(crc.ComputeChecksumBytes(firstPart)).ToArray();
 		}
 
 		public int[] AddCRCInt(IEnumerable<int> message)
 		{
 			byte[] firstPart = message.Select(x => (byte)x).ToArray();
-			int[] completeMessage = firstPart.Concat(crc.ComputeChecksumBytes(firstPart)).Select(x => (int)x).ToArray();
-			return completeMessage;
+			return firstPart.Concat(crc.ComputeChecksumBytes(firstPart)).Select(x => (int)x).ToArray();
 		}
 
 		public void SendMessage(IEnumerable<int> message)

@@ -384,8 +384,7 @@ internal partial class Calibrate
     /// </summary>
     public static async Task Delay(SweepStyle style, decimal delta, CancellationToken token)
     {
-        var delta2 = Math.Abs(delta);
-        var delay = (style, delta2) switch
+        var delay = (style, Math.Abs(delta)) switch
         {
             (SweepStyle.Current, < 1) => 3000,
             (SweepStyle.Current, >= 1) => 8000,
@@ -471,8 +470,7 @@ internal partial class Calibrate
 
     private async Task<bool> WriteCalibration(CalibrationData type, Dictionary<CalibrationData, Linear> data)
     {
-        var tf = data[type];
-        return await pcv20Module.SetCalibrationData(type, tf);
+        return await pcv20Module.SetCalibrationData(type, data[type]);
     }
 
     private static bool ValidateWithError(double value, double min, double max, string name)
@@ -550,8 +548,7 @@ internal partial class Calibrate
         // Cached before verification, so VerifyCalibration rechecks and rewrites even values that
         // failed here.
         CalibrationCache.Add(type, soInput);
-        var val = await CheckCalib(type, MessageText);
-        return val;
+        return await CheckCalib(type, MessageText);
     }
 
     #endregion

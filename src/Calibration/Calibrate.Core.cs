@@ -195,8 +195,7 @@ internal partial class Calibrate
         await Task.Delay(2000, token);
 
         // The write-back check runs after the reset, so it reads what the module actually kept.
-        var res = await VerifyCalibration();
-        if (!res)
+        if (!await VerifyCalibration())
         {
             Error.ErrorMessage("EEPROM error");
             return;

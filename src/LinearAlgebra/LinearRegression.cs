@@ -99,19 +99,9 @@ namespace TestRig2.LinearAlgebra
       // works in the same domain as inputTF's results.
       outBot = outputTF.Reverse().Func(outBot);
       outTop = outputTF.Reverse().Func(outTop);
-      var tmp1 = new double[]
-      {
-        inBot,
-        inTop
-      };
-      var tmp2 = new double[]
-      {
-        outBot,
-        outTop
-      };
       // With two points the fit is exact. Example: (0,0) and (10,5) give slope 0.5 and intercept
       // 0.
-      var LR = Fit(tmp1, tmp2);
+      var LR = Fit([inBot, inTop], [outBot, outTop]);
       return new Linear(LR.slope, LR.yIntercept);
     }
 

@@ -83,11 +83,11 @@ namespace TestRig2.SweepTests
         {
             List<(string Header, List<decimal> Data)> plotText = parts switch
             {
-                PlotParts.BodyInput => [("Input Value", data.Select(x => x.InputVal).ToList().ToList())],
-                PlotParts.BodyInputWithFrequency => [("Frequency", data.Select(x => x.Frequency).ToList().ToList())],
-                PlotParts.BodyOutput => [("Output", data.Select(x => x.OutputVal).ToList().ToList()),
-                                        ("Expected", data.Select(x => x.OutputExpected).ToList().ToList()),
-                                        ("Difference", data.Select(x => x.OutputDifference).ToList().ToList())],
+                PlotParts.BodyInput => [("Input Value", data.Select(x => x.InputVal).ToList())],
+                PlotParts.BodyInputWithFrequency => [("Frequency", data.Select(x => x.Frequency).ToList())],
+                PlotParts.BodyOutput => [("Output", data.Select(x => x.OutputVal).ToList()),
+                                        ("Expected", data.Select(x => x.OutputExpected).ToList()),
+                                        ("Difference", data.Select(x => x.OutputDifference).ToList())],
                 _ => throw new NotImplementedException(),
             };
             PlotColumn(sheet, parts, pos, errorMargin, maxBanana, plotText, true);
@@ -111,11 +111,10 @@ namespace TestRig2.SweepTests
                 sheet.Cell(startRow, colunm).Style.Border.BottomBorder = XLBorderStyleValues.Thin;
                 sheet.Cell(startRow, colunm).Value = Header;
                 sheet.Cell(startRow, colunm).Style.Font.Bold = true;
-                var beta = EncodeValues(Data, 4);
                 var cell = sheet.Cell(startRow + 1, colunm);
                 if (encoded)
                 {
-                    cell.InsertData(beta);
+                    cell.InsertData(EncodeValues(Data, 4));
                 }
                 else
                 {

@@ -125,13 +125,11 @@ namespace TestRig2.TRM_Modules
         }
         public async Task<Linear> GetCalibrationData(BasicSignalType range)
         {
-            CalibrationData calrange = PCV20Constants.Caldata(range);
-            return await GetCalibrationData(calrange);
+            return await GetCalibrationData(PCV20Constants.Caldata(range));
         }
         public async Task<Linear> GetCalibrationData(InputSignalType range)
         {
-            CalibrationData calrange = PCV20Constants.Caldata(range);
-            return await GetCalibrationData(calrange);
+            return await GetCalibrationData(PCV20Constants.Caldata(range));
         }
         public async Task<Linear> GetCalibrationData(CalibrationData type)
         {

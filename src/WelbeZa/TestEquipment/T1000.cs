@@ -287,7 +287,7 @@ namespace WelbeZa.TestEquipment
                     return true;
                 }
             }
-            catch(OutsideRange ex)
+            catch(OutsideRange)
             {
 
             }
