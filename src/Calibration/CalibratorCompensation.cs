@@ -51,8 +51,8 @@ internal class CalibratorCompensation
         }
         try
         {
-            using StreamReader stream = new(filepath);
-            string json = await stream.ReadToEndAsync();
+            string json;
+            using (StreamReader stream = new(filepath)) json = await stream.ReadToEndAsync();
             // Each key is written as the enum name. Renaming an InputSignalType member makes an
             // older file fail to load, which then rebuilds the defaults.
             sweepInfo = JsonSerializer.Deserialize<Dictionary<InputSignalType, CompensatedValues>>(json);

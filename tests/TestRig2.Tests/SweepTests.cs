@@ -177,6 +177,33 @@ public class CalibratorCompensationTests(Rig rig)
     }
 
     [Fact]
+    public async Task AFileLackingARangeLoadsWithItsDefaultsAndKeepsTheStoredRanges()
+    {
+        var path = Path.Combine(SweepTests.documents, "sweeps.txt");
+        File.Delete(path);
+        File.Delete(path + ".bak");
+        var compensation = new CalibratorCompensation();
+        await compensation.Load();
+        compensation.GetSweep(InputSignalType.LowVoltage).Actual = [1.2m, 0.9m];
+        await compensation.Save();
+        var stored = JsonSerializer.Deserialize<Dictionary<InputSignalType, CompensatedValues>>(File.ReadAllText(path))!;
+        stored.Remove(InputSignalType.HighCurrent);
+        File.WriteAllText(path, JsonSerializer.Serialize(stored, new JsonSerializerOptions { WriteIndented = true }));
+
+        using (var person = new Operator())
+        {
+            await new CalibratorCompensation().Load();
+            Assert.Empty(person.Messages);
+        }
+
+        var saved = JsonSerializer.Deserialize<Dictionary<InputSignalType, CompensatedValues>>(File.ReadAllText(path))!;
+        Assert.Equal(Enum.GetValues(typeof(InputSignalType)).Length, saved.Count);
+        Assert.Equal(new[] { 1.2m, 0.9m }, saved[InputSignalType.LowVoltage].Actual);
+        Assert.Equal(CalibratorCompensation.GetSweepStandard(InputSignalType.HighCurrent), saved[InputSignalType.HighCurrent].Actual);
+        Assert.False(File.Exists(path + ".bak"));
+    }
+
+    [Fact]
     public async Task SweepFromHighToLowDescendsToTheEndValue()
     {
         await rig.Connect();
