@@ -48,7 +48,8 @@ public class RigCollection : ICollectionFixture<Rig> { }
 
 /// <summary>
 /// Answers the message boxes that a job shows, as the operator would, and keeps their texts; a
-/// file dialog is cancelled.
+/// file dialog is cancelled once it has been shown for a second, so that Mono's folder listing,
+/// posted to it from a worker thread, has arrived and finds it still open.
 /// </summary>
 public sealed class Operator : IDisposable
 {
@@ -67,6 +68,7 @@ public sealed class Operator : IDisposable
     void Watch()
     {
         var answered = new HashSet<Form>();
+        var shown = new Dictionary<Form, DateTime>();
         while (!done)
         {
             Thread.Sleep(200);
@@ -87,8 +89,13 @@ public sealed class Operator : IDisposable
                 var result = answer(text);
                 form.BeginInvoke(new Action(() => form.DialogResult = result));
             }
-            foreach (var form in forms.Where(x => x.GetType().Name == "DialogForm" && x.Visible && answered.Add(x)))
-                form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
+            foreach (var form in forms.Where(x => x.GetType().Name == "DialogForm" && x.Visible && !answered.Contains(x)))
+            {
+                if (!shown.ContainsKey(form))
+                    shown[form] = DateTime.Now;
+                if (DateTime.Now - shown[form] >= TimeSpan.FromSeconds(1) && answered.Add(form))
+                    form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
+            }
         }
     }
 
