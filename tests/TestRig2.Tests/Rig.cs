@@ -89,11 +89,11 @@ public sealed class Operator : IDisposable
                 var result = answer(text);
                 form.BeginInvoke(new Action(() => form.DialogResult = result));
             }
-            foreach (var form in forms.Where(x => x.GetType().Name == "DialogForm" && x.Visible && !answered.Contains(x)))
+            foreach (var form in forms.Where(x => x.GetType().Name == "DialogForm" && x.Visible))
             {
                 if (!shown.ContainsKey(form))
                     shown[form] = DateTime.Now;
-                if (DateTime.Now - shown[form] >= TimeSpan.FromSeconds(1) && answered.Add(form))
+                else if (DateTime.Now - shown[form] >= TimeSpan.FromSeconds(1) && answered.Add(form))
                     form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
             }
         }
